@@ -58,7 +58,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
 			logger.Exception(ex);
 		}
 
-		public static void LogEvent(string msg, EventLogEntryType evtType, int logLevel)
+		public static void LogEvent(string msg, EventLogEntryType evtType, int logLevel = 0)
 		{
 			// A message is written only when its level is at or below LogLevel, so level 9
 			// messages need LogLevel 9 or more.

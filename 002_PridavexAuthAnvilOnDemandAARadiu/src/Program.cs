@@ -233,7 +233,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             {
                 // Only the legacy service entry is removed; the new service is not installed by
                 // this switch.
-                ServiceInstaller ServiceInstallerObj = new ServiceInstaller();
+                System.ServiceProcess.ServiceInstaller ServiceInstallerObj = new System.ServiceProcess.ServiceInstaller();
                 System.Configuration.Install.InstallContext Context = new System.Configuration.Install.InstallContext();
                 ServiceInstallerObj.Context = Context;
                 ServiceInstallerObj.ServiceName = legacyServiceName;

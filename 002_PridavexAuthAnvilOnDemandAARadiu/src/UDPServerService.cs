@@ -263,7 +263,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                 try
                 {
                     // Start an asynchronous receive operation
-                    udpSocket.BeginReceiveFrom(buf.Data, 0, UDPPacketBuffer.BUF_SIZE, SocketFlags.None, ref buf.RemoteEndPoint, AsyncEndReceive, buf);
+                    udpSocket.BeginReceiveFrom(buf.Data, 0, UDPPacketBuffer.BUFFER_SIZE, SocketFlags.None, ref buf.RemoteEndPoint, AsyncEndReceive, buf);
                 }
                 catch (SocketException e)
                 {

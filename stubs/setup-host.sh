@@ -1,0 +1,8 @@
+#!/usr/bin/env bash
+# Host setup for building and running PasslyRadius on Linux (not project code): installs Debian's Mono, which runs the
+# net48 build and the test host, and prepares what this machine needs to run the service. Safe to run again.
+set -euo pipefail
+SUDO=""; [ "$(id -u)" -eq 0 ] || SUDO="sudo"
+export DEBIAN_FRONTEND=noninteractive
+$SUDO apt-get update -qq
+$SUDO apt-get install -y -qq mono-complete >/dev/null
