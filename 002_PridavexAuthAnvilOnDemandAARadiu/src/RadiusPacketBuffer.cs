@@ -281,9 +281,8 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             var newData = new byte[this.DataLength];
             newData[0] = (byte)this.CodeType;
             newData[1] = this.Identifier;
-            // Byte 2 is left zero and byte 3 is copied, so the stored length is only correct when
-            // the packet is under 256 bytes.
-            newData[2] = 0; // length, to be null initially
+            // Both length bytes are copied, so the HMAC covers the packet's real length.
+            newData[2] = this.Data[2];
             newData[3] = this.Data[3];
 
             Array.Copy(this.Authenticator, 0, newData, 4, 16);

@@ -19,7 +19,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
         /// <summary>
         /// Keyed by client as returned by GetClient; value is the plaintext shared secret.
         /// </summary>
-        private readonly ConcurrentDictionary<string, string /* secret */> radiusClients = new ConcurrentDictionary<string, string>();
+        private static ConcurrentDictionary<string, string /* secret */> radiusClients = new ConcurrentDictionary<string, string>();
 
         public RadiusServer(int port, int bufferCount, string serviceName)
             : base(port, bufferCount, serviceName)
@@ -79,7 +79,8 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
         }
 
         /// <summary>
-        /// Reads and decrypts the configured radius clients and logs where requests are accepted from.
+        /// Reads and decrypts the configured radius clients, hands them to the running server and logs
+        /// where requests are accepted from.
         /// </summary>
         public static void ReloadRadiusClients()
         {
@@ -88,6 +89,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             try
             {
                 IDictionary<string, string> radiusClients = DecryptClients();
+                RadiusServer.radiusClients = new ConcurrentDictionary<string, string>(radiusClients);
 
                 Log.LogEvent("Reloaded Radius clients. listening for client requests at: " + JsonConvert.SerializeObject(radiusClients.Keys), EventLogEntryType.Information, 1);
             }
@@ -110,7 +112,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                 {
                     // Entries are merged into the existing table, so OnStart clears it first to
                     // drop removed clients.
-                    this.radiusClients[client.Key] = client.Value;
+                    RadiusServer.radiusClients[client.Key] = client.Value;
                 }
 
                 Log.LogEvent("Starting Pridavex Radius, listening for client requests at: " + JsonConvert.SerializeObject(radiusClients.Keys), EventLogEntryType.Information, 1);

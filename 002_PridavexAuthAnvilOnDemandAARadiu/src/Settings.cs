@@ -801,7 +801,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                return ClientFeatures.None;
            }
 
-           string featuresConfig = rawClientFeaturesConfig.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(x => x.StartsWith(client));
+           string featuresConfig = rawClientFeaturesConfig.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(x => x.StartsWith(client + IpAndDnsSafeSeparator));
            if (featuresConfig == null)
            {
                Log.LogEvent($"Could not find features config for client {client}", EventLogEntryType.Warning, 1);

@@ -163,7 +163,15 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                     // or we can copy what winsock does, this is what we have done here and rely on the underlying
                     // stack to do the correct thing and throw not supported exceptions if not.
 
-                    udpSocket.IOControl(SIO_UDP_CONNRESET, new byte[] { Convert.ToByte(false) }, null);
+                    try
+                    {
+                        udpSocket.IOControl(SIO_UDP_CONNRESET, new byte[] { Convert.ToByte(false) }, null);
+                    }
+                    catch (Exception e)
+                    {
+                        // A stack without SIO_UDP_CONNRESET throws; receiving still starts below.
+                        Log.LogEvent("IOControl(SIO_UDP_CONNRESET) is not supported: " + e.Message, EventLogEntryType.Warning, 0);
+                    }
 
                     // Await incoming datagram
                     shutdownFlag = false;

@@ -213,7 +213,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius.ConfigurationUpdater
             var port = Settings.GetRadiusAuthPort();
             if (radiusComboConfig.RootConfig.RadiusPort != port.ToString())
             {
-                Settings.SetRadiusAuthPort(port);
+                Settings.SetRadiusAuthPort(int.Parse(radiusComboConfig.RootConfig.RadiusPort));
             }
         }
 
