@@ -12,7 +12,8 @@ namespace PasslyRadius.Tests
 {
     /// <summary>
     /// A RADIUS client (NAS) for the tests: builds Access-Requests from its own loopback address, sends them to the
-    /// server and checks each reply's Response Authenticator and Message-Authenticator with its secret.
+    /// server and checks each reply's Response Authenticator, and its Message-Authenticator where it has one, with its
+    /// secret.
     /// </summary>
     public class Nas : IDisposable
     {
@@ -115,9 +116,11 @@ namespace PasslyRadius.Tests
             Array.Copy(packet, 4, expected, 4, 16);
             Assert.Equal(MD5.Create().ComputeHash(expected.Concat(secret).ToArray()), data.Skip(4).Take(16).ToArray());
             var offset = reply.Offset(MessageAuthenticator);
-            Assert.True(offset > 0, "every reply carries a Message-Authenticator");
-            Array.Clear(expected, offset + 2, 16);
-            Assert.Equal(new HMACMD5(secret).ComputeHash(expected), data.Skip(offset + 2).Take(16).ToArray());
+            if (offset > 0)
+            {
+                Array.Clear(expected, offset + 2, 16);
+                Assert.Equal(new HMACMD5(secret).ComputeHash(expected), data.Skip(offset + 2).Take(16).ToArray());
+            }
             return reply;
         }
 

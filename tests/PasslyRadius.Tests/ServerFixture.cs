@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -22,10 +23,12 @@ namespace PasslyRadius.Tests
         public static readonly string Folder = Path.GetDirectoryName(typeof(ServerFixture).Assembly.Location);
         public readonly string TenantFile = Path.Combine(Path.GetTempPath(), "passly-tenant-" + Guid.NewGuid().ToString("N") + ".json");
         private readonly StubServer stub;
+        public readonly string EventLogFolder = Path.Combine(Path.GetTempPath(), "passly-eventlog-" + Guid.NewGuid().ToString("N"));
         public readonly RadiusAuthServer Server;
 
         public ServerFixture()
         {
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogFolder);
             File.Copy(Path.Combine(Folder, "tenant.json"), TenantFile);
             stub = new StubServer(Prefix, TenantFile);
             stub.Start();
@@ -44,6 +47,24 @@ namespace PasslyRadius.Tests
         }
 
         /// <summary>
+        /// Sets (or, with null, removes) a key of the appSettings that ConfigurationManager reads in the tests.
+        /// </summary>
+        public static void SetAppSetting(string key, string value)
+        {
+            var map = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
+            var config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
+            config.AppSettings.Settings.Remove(key);
+            if (value != null)
+                config.AppSettings.Settings.Add(key, value);
+            config.Save(ConfigurationSaveMode.Modified);
+            // Mono's ConfigurationManager keeps the configuration it read first, and RefreshSection does not read
+            // the file again: drop it so the next read opens the saved file.
+            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            system.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(system, null);
+            ConfigurationManager.RefreshSection("appSettings");
+        }
+
+        /// <summary>
         /// Runs the updater's scheduled path: its timer's Elapsed handler.
         /// </summary>
         public static void ScheduledUpdate()
@@ -57,6 +78,8 @@ namespace PasslyRadius.Tests
             Server.Stop();
             stub.Stop();
             File.Delete(TenantFile);
+            if (Directory.Exists(EventLogFolder))
+                Directory.Delete(EventLogFolder, true);
         }
     }
 
