@@ -93,9 +93,9 @@ namespace PasslyRadius.Tests
         /// <summary>
         /// Sends the packet and returns the checked reply, or null when none comes within the timeout.
         /// </summary>
-        public Reply Send(byte[] packet, int timeoutMs = 5000)
+        public Reply Send(byte[] packet, int timeoutMs = 5000, int port = ServerFixture.Port)
         {
-            udp.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, ServerFixture.Port));
+            udp.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, port));
             udp.Client.ReceiveTimeout = timeoutMs;
             byte[] data;
             try
