@@ -17,6 +17,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
 
         public DPAPIClass(Store store)
         {
+            // USE_MACHINE_STORE, the only store, is DPAPI's LocalMachine scope.
             scope = DataProtectionScope.LocalMachine;
         }
 

@@ -63,9 +63,12 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             get { return IPAddress.NetworkToHostOrder(BitConverter.ToInt32(value, 0)); }
         }
 
+        /// <summary>
+        /// The first four bytes of a Vendor-Specific value, read like IntegerValue.
+        /// </summary>
         public int VendorId
         {
-            get { return IPAddress.NetworkToHostOrder(BitConverter.ToInt32(value, 0)); }
+            get { return IntegerValue; }
         }
 
         /// <summary>
