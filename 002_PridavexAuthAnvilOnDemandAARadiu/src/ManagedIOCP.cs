@@ -15,7 +15,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
         private readonly int maxActiveThreads = Environment.ProcessorCount;
         private int activeThreads;
 
-        public bool IsRunning { get; private set; } = true;
+        public bool IsRunning { get; } = true;
 
         /// <summary>
         /// Takes an active slot; false when all slots are taken.
