@@ -158,6 +158,11 @@ namespace PasslyRadius.Tests
             return Attributes.Where(a => a.Key == type).Select(a => a.Value).FirstOrDefault();
         }
 
+        public string Message()
+        {
+            return Encoding.UTF8.GetString(Value(Nas.ReplyMessage));
+        }
+
         public int Offset(byte type)
         {
             for (int i = 20; i < data.Length; i += data[i + 1])

@@ -19,11 +19,6 @@ namespace PasslyRadius.Tests
             this.fixture = fixture;
         }
 
-        private static string Message(Reply reply)
-        {
-            return Encoding.UTF8.GetString(reply.Value(Nas.ReplyMessage));
-        }
-
         [Fact]
         public void ClientRequiringMessageAuthenticatorIsServedOnlyWithARightOne()
         {
@@ -72,7 +67,7 @@ namespace PasslyRadius.Tests
                 Assert.Equal(Reject, nas.Send(nas.Request("alice@example.com", "alicepw")).Code);
                 var invalid = nas.Send(nas.Request("CORP\\al!ce", "alicepw"));
                 Assert.Equal(Reject, invalid.Code);
-                Assert.Equal("Format of username in RADIUS packet is invalid!", Message(invalid));
+                Assert.Equal("Format of username in RADIUS packet is invalid!", invalid.Message());
 
                 Nas.WaitOutCache();
                 try
@@ -120,19 +115,19 @@ namespace PasslyRadius.Tests
                 badAttribute[21] = 200;
                 var reply = nas.Send(badAttribute);
                 Assert.Equal(Reject, reply.Code);
-                Assert.Equal("An invalid attribute length field was detected.", Message(reply));
+                Assert.Equal("An invalid attribute length field was detected.", reply.Message());
 
                 reply = nas.Send(nas.Request(null, "alicepw"));
                 Assert.Equal(Reject, reply.Code);
-                Assert.Equal("Access-Request must specify User-Name in this implementation.", Message(reply));
+                Assert.Equal("Access-Request must specify User-Name in this implementation.", reply.Message());
 
                 reply = nas.Send(nas.Request("alice", "alicepw", chap));
                 Assert.Equal(Reject, reply.Code);
-                Assert.Equal("Access-Request cannot contain both User-Password and CHAP-Password.", Message(reply));
+                Assert.Equal("Access-Request cannot contain both User-Password and CHAP-Password.", reply.Message());
 
                 reply = nas.Send(nas.Request("carol", null, chap));
                 Assert.Equal(Reject, reply.Code);
-                Assert.Equal("Access-Request must specify User-Password in this implementation.", Message(reply));
+                Assert.Equal("Access-Request must specify User-Password in this implementation.", reply.Message());
             }
             Nas.WaitOutCache();
         }

@@ -41,7 +41,7 @@ namespace PasslyRadius.Tests
                 Nas.WaitOutCache();
                 var reply = nas.Send(nas.Request("alice", "wrong"));
                 Assert.Equal(Reject, reply.Code);
-                Assert.Equal("Invalid Username/Password.", Encoding.UTF8.GetString(reply.Value(Nas.ReplyMessage)));
+                Assert.Equal("Invalid Username/Password.", reply.Message());
             }
             Nas.WaitOutCache();
         }
