@@ -144,9 +144,16 @@ namespace Pridavex.AuthAnvil.AgentServices.Diagnostics
             // Always written as Error to the event log regardless of Level, unlike instance writes
             // which need IsVerbose.
             var text = string.Format("{0}\r\n\r\nException: {1}", p, e);
-            if (log != null)
+            try
             {
-                log.WriteEntry(text, EventLogEntryType.Error);
+                if (log != null)
+                {
+                    log.WriteEntry(text, EventLogEntryType.Error);
+                }
+            }
+            catch (System.Security.SecurityException)
+            {
+                // ignore as we already log to File
             }
             Logger.INTERNAL_LOGGER.WriteLine(text);
             LogToFile(text, "Error", "Application");
@@ -250,8 +257,8 @@ namespace Pridavex.AuthAnvil.AgentServices.Diagnostics
                 OnException.Invoke(this, new UnhandledExceptionEventArgs(ex, false));
             }
 
-            // Inner exceptions of an aggregate are visited here and again through InnerException
-            // for the first one, so that one is logged twice.
+            // Inner exceptions of an aggregate are visited here; its InnerException is the first
+            // of them, so it is not visited again.
             if (ex is AggregateException)
             {
                 foreach (var innerEx in (ex as AggregateException).InnerExceptions)
@@ -259,7 +266,7 @@ namespace Pridavex.AuthAnvil.AgentServices.Diagnostics
                     this.Exception(innerEx);
                 }
             }
-            if (ex.InnerException != null)
+            else if (ex.InnerException != null)
             {
                 this.Exception(ex.InnerException);
             }
