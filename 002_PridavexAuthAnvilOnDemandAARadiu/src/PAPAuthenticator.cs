@@ -112,6 +112,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                 for (int n = 0; n < 16; n++)
                     encryptedPass[i + n] = (byte)(hash[n] ^ encryptedPass[i + n]);
             }
+            md5.Dispose();
 
             var length = encryptedPass.Length;
             // Trailing zero bytes are the padding and are removed. A 5-character password sent in
@@ -165,12 +166,11 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
 
             if (passcodeLength != 0)
             {
-                // When no zero is found, only the first 16 bytes are returned, even if there are
-                // more blocks.
+                // When no zero is found, the password fills every block.
                 if (passcodeLength != -1)
                     return Encoding.ASCII.GetString(decryptedPasscode, 0, Array.IndexOf(decryptedPasscode, (byte)0));
                 else
-                    return Encoding.ASCII.GetString(decryptedPasscode, 0, 16);
+                    return Encoding.ASCII.GetString(decryptedPasscode, 0, decryptedPasscode.Length);
             }
 
             return null;
@@ -219,7 +219,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                 if (index != "-1")
                     password = Encoding.ASCII.GetString(decryptedPasscode, 0, Array.IndexOf(decryptedPasscode, (byte)'\0'));
                 else
-                    password = Encoding.ASCII.GetString(decryptedPasscode, 0, 16);
+                    password = Encoding.ASCII.GetString(decryptedPasscode, 0, decryptedPasscode.Length);
             }
             else
             {
@@ -263,6 +263,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             Buffer.BlockCopy(authData, 0, encodeData, sharedSecret.Length, 16);
 
             byte[] decipher = md5.ComputeHash(encodeData);
+            md5.Dispose();
             // BitArray.Xor changes the array it is called on, so cipher and bDecipher are the same
             // object.
             BitArray cipher = new BitArray(cipherData);

@@ -216,7 +216,9 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
 
                     }//while
                     
-                    _active = 1;
+                    // A timed-out wait holds no slot, so there is none for the next Wait to release.
+                    if (!timeOut)
+                        _active = 1;
 
                     _mIOCP.QueueIOCPHandle(this);
 

@@ -199,10 +199,11 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                 W("This service is already installed");
             }
 
-            // The service is started even when it was already installed, which throws if it is
-            // already running.
+            // The service is started even when it was already installed, unless it is already
+            // running.
             ServiceController service = new ServiceController(serviceName);
-            service.Start();
+            if (service.Status != ServiceControllerStatus.Running)
+                service.Start();
         }
 
         private static bool IsServiceInstalled(string serviceName)
@@ -248,7 +249,12 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             W("Registered IPs");
             W("--------------");
 
-            if (clients.Count > 0)
+            // null: the stored list could not be read in full, and the event log says why.
+            if (clients == null)
+            {
+                W("(the stored list could not be read)");
+            }
+            else if (clients.Count > 0)
             {
                 foreach (var client in clients)
                 {
@@ -312,7 +318,11 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             // decrypt the stored value. It is read as ASCII, so non-ASCII characters do not
             // survive.
             byte[] enctext = dpapi.Encrypt(ASCIIEncoding.ASCII.GetBytes(secret), ASCIIEncoding.ASCII.GetBytes("ICE"));
-            Settings.SetRADIUSClients(clientIP, Convert.ToBase64String(enctext));
+            if (!Settings.SetRADIUSClients(clientIP, Convert.ToBase64String(enctext)))
+            {
+                W("Client IP address could not be added to this server.");
+                return;
+            }
 
             W("Client IP address added to this server.");
         }

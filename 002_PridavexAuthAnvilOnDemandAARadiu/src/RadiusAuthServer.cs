@@ -148,6 +148,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             {
                 //exit. 
                 Log.LogEvent("User found in cache. Silently discarding request for " + cacheUser, EventLogEntryType.Information, 9);
+                ReleasePacketBuffer(buffer);
                 return;
             }
             Log.LogEvent("User added to cache: " + cacheUser, EventLogEntryType.Information, 9);

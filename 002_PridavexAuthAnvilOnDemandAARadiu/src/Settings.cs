@@ -105,6 +105,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                // disk rather than from the cached copy.
                ConfigurationManager.RefreshSection("appSettings");
                Log.LogEvent("LastUpdateTime successfully updated", EventLogEntryType.Information, 0);
+               returnval = true;
            }
            catch(Exception ex)
            {
@@ -131,6 +132,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                config.Save(ConfigurationSaveMode.Modified, true);
                ConfigurationManager.RefreshSection("appSettings");
                Log.LogEvent("LastUpdateTime successfully updated", EventLogEntryType.Information, 0);
+               returnval = true;
            }
            catch(Exception ex)
            {
@@ -232,6 +234,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                config.Save(ConfigurationSaveMode.Modified, true);
                ConfigurationManager.RefreshSection("appSettings");
                Log.LogEvent("UpdateIntervalMins successfully updated", EventLogEntryType.Information, 0);
+               returnval = true;
            }
            catch(Exception ex)
            {
@@ -285,6 +288,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                config.Save(ConfigurationSaveMode.Modified, true);
                ConfigurationManager.RefreshSection("appSettings");
                Log.LogEvent("RadiusAuthPort successfully updated", EventLogEntryType.Information, 0);
+               returnval = true;
            }
            catch(Exception ex)
            {
@@ -379,8 +383,9 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                radiusIpPairs = ConfigurationManager.OpenExeConfiguration(PtRadiusExe).ConnectionStrings.ConnectionStrings["RadiusClients"].ConnectionString;
 
                // Empty is only logged. Splitting an empty string with RemoveEmptyEntries yields
-               // nothing, so an empty dictionary is returned. A missing "RadiusClients" entry
-               // throws NullReferenceException, which the catch logs.
+               // nothing, so an empty dictionary is returned. A missing "RadiusClients" entry, an
+               // entry without a separator or a repeated address throws, and the catch logs it and
+               // returns null rather than the entries read so far.
                if(radiusIpPairs == null || radiusIpPairs == System.String.Empty)
                {
                    Log.LogEvent("No existing Radius clients found in configuration file.", EventLogEntryType.Error, 2);
@@ -397,6 +402,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
            catch(Exception ex)
            {
                Log.LogEvent("An Exception occurred while trying to read the Passly HomeRealm:\n\n" + ex.Message, EventLogEntryType.Error, 0);
+               pairs = null;
            }
            return pairs;
        }
@@ -429,11 +435,12 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
        /// This is a read-modify-write of the whole client list: the stored list is reloaded, one
        /// entry is added or replaced, and the entire string is rewritten.
        /// </summary>
-       public static void SetRADIUSClients(string ipAddr, string secret)
+       public static bool SetRADIUSClients(string ipAddr, string secret)
        {
+           bool returnval = false;
            // This call sits outside the try, but GetRADIUSClients catches its own exceptions, so a
-           // failed read returns an empty or partial dictionary. The save below then rewrites the
-           // stored list from that dictionary.
+           // failed read returns null. The first use below then throws into the catch, and the
+           // stored list is left as it is.
            Dictionary<string, string> clients = GetRADIUSClients();
            string updatedClients= "";
            try
@@ -457,12 +464,14 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                config.Save(ConfigurationSaveMode.Modified, true);
                ConfigurationManager.RefreshSection(ConnectionStringsSection);
                Log.LogEvent("RadiusClients successfully updated", EventLogEntryType.Information, 0);
+               returnval = true;
            }
            catch (Exception ex)
            {
                Log.LogEvent("An Exception occurred while trying to save the client IPs:\n\n" + ex.Message, EventLogEntryType.Error, 0);
            }
 
+           return returnval;
        }
 
        /// <summary>
@@ -489,7 +498,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                {
                    updatedClients += pair.Key + IpAndDnsSafeSeparator + pair.Value + ";";
                }
-               Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+               Configuration config = ConfigurationManager.OpenExeConfiguration(PtRadiusExe);
                config.ConnectionStrings.ConnectionStrings["RadiusClients"].ConnectionString = updatedClients;
                config.Save(ConfigurationSaveMode.Modified, true);
                ConfigurationManager.RefreshSection(ConnectionStringsSection);

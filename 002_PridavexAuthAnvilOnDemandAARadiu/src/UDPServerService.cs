@@ -146,6 +146,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                 {
                     Log.LogEvent(string.Format("Unable to start service. Socket exception: {0}. Socket exception error code: {1}", e.Message, e.SocketErrorCode), EventLogEntryType.Error, 0);
                     Log.Exception(e);
+                    throw;
                 }
 
                 try

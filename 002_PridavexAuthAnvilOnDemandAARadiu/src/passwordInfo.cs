@@ -46,11 +46,12 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                         UserOTP = op.Substring( ( indexOfDelim + 1 ), ( op.Length - ( indexOfDelim + 1 ) ) );
 
                         // A suffix that is empty or a prefix of "otp" ("o", "ot", "otp") asks for
-                        // a prompt. The suffix is dropped from the password and IsPassOnly becomes
-                        // false.
+                        // a prompt. The suffix is dropped from the password, and IsPassOnly and
+                        // IsPassOTPCombo become false.
                         if ( "otp".StartsWith( UserOTP ) )
                         {
                             IsPassOnly = false;
+                            IsPassOTPCombo = false;
                         }
                         else if ( UserOTP.Length == 8 )
                         {

@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using Pridavex.AuthAnvilOnDemand.AARadius;
 using Xunit;
 
 namespace PasslyRadius.Tests
@@ -139,6 +141,11 @@ namespace PasslyRadius.Tests
             {
                 Assert.Equal(Accept, nas.Send(nas.Request("alice", "alicepw")).Code);
                 Assert.Null(nas.Send(nas.Request("alice", "alicepw"), 1000));
+                // The dropped repeat's packet buffer goes back to the pool.
+                var pool = (ObjectPool)typeof(UDPServerService).GetField("packetBufferPool", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(fixture.Server);
+                var pooled = pool.Count;
+                Assert.Null(nas.Send(nas.Request("alice", "alicepw"), 500));
+                Assert.Equal(pooled, pool.Count);
                 Nas.WaitOutCache();
                 Assert.Equal(Accept, nas.Send(nas.Request("alice", "alicepw")).Code);
             }

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Pridavex.AuthAnvilOnDemand.AARadius;
 using Xunit;
@@ -30,6 +32,15 @@ namespace PasslyRadius.Tests
                 Assert.Equal(Accept, strict.Send(strict.Request("alice", "alicepw", true)).Code);
             }
             Nas.WaitOutCache();
+
+            // A port that another socket holds stops the start.
+            using (var holder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+            {
+                holder.Bind(new IPEndPoint(IPAddress.Loopback, ServerFixture.Port + 1));
+                var busy = new RadiusAuthServer(IPAddress.Loopback, ServerFixture.Port + 1);
+                Assert.Throws<SocketException>(() => busy.Start());
+                Assert.False(busy.IsRunning);
+            }
         }
 
         [Fact]

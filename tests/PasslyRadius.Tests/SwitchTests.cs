@@ -85,6 +85,14 @@ namespace PasslyRadius.Tests
             Assert.Contains("Invalid client parameters.", Run("/ca\\\"127.0.0.56\\\""));
             Assert.Contains("Invalid client parameters.", Run("/ca\\\"127.0.0.56|a|b\\\""));
             Assert.Null(StoredSecret("127.0.0.56"));
+
+            // A stored list that cannot be read in full is left as it is.
+            var config = Config();
+            var unreadable = "127.0.0.57|x;127.0.0.57|y;127.0.0.58|z;";
+            config.ConnectionStrings.ConnectionStrings["RadiusClients"].ConnectionString = unreadable;
+            config.Save(ConfigurationSaveMode.Modified);
+            Assert.Contains("Client IP address could not be added to this server.", Run("/ca\\\"127.0.0.59|s3cret\\\""));
+            Assert.Equal(unreadable, Config().ConnectionStrings.ConnectionStrings["RadiusClients"].ConnectionString);
         }
 
         [Fact]
@@ -147,6 +155,19 @@ namespace PasslyRadius.Tests
             Assert.Null(StoredSecret("127.0.0.60"));
             Assert.Contains("This client IP address is not registered with this server.", Run("/cr\\\"127.0.0.59\\\""));
             Assert.Contains("Invalid IP address. Aborting.", Run("/r", "localhost\n"));
+
+            // Inside another host process the removal still edits PasslyRadius.exe.config.
+            var stored = Settings.GetRADIUSClients();
+            try
+            {
+                Settings.SetRADIUSClients("127.0.0.61", "x");
+                Assert.True(Settings.RemoveRADIUSClient("127.0.0.61"));
+                Assert.False(Settings.GetRADIUSClients().ContainsKey("127.0.0.61"));
+            }
+            finally
+            {
+                Settings.SetRADIUSClients(stored);
+            }
         }
 
         [Fact]

@@ -70,6 +70,32 @@ namespace PasslyRadius.Tests
         }
 
         [Fact]
+        public void ProfileWithARepeatedAddressOrNoClientsLeavesTheStoredClients()
+        {
+            var original = fixture.Tenant;
+            var stored = Settings.GetRADIUSClients();
+            try
+            {
+                var tenant = fixture.Tenant;
+                var clients = (JArray)tenant["clients"];
+                clients.Insert(1, clients[0].DeepClone());
+                fixture.Tenant = tenant;
+                ServerFixture.ScheduledUpdate();
+                Assert.Equal(stored, Settings.GetRADIUSClients());
+
+                clients.Clear();
+                fixture.Tenant = tenant;
+                ServerFixture.ScheduledUpdate();
+                Assert.Equal(stored, Settings.GetRADIUSClients());
+            }
+            finally
+            {
+                fixture.Tenant = original;
+                ServerFixture.ScheduledUpdate();
+            }
+        }
+
+        [Fact]
         public void ClientListThatFailsToDecryptLeavesTheServedTable()
         {
             var stored = Settings.GetRADIUSClients();

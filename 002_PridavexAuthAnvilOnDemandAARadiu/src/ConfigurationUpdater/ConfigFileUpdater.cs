@@ -268,12 +268,13 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius.ConfigurationUpdater
                 if (clientList == null || clientList.Count < 1)
                 {
                     Log.LogEvent("No Radius clients found.", EventLogEntryType.Error, 2);
+                    return null;
                 }
 
                 foreach(Client c in clientList)
                 {
-                    // Add throws on a duplicate ip. The catch then returns only the entries added
-                    // so far. A null list throws here too and yields an empty dictionary.
+                    // Add throws on a duplicate ip. The catch then returns null, so the entries
+                    // added so far are not stored as the whole list.
                     ipAddresClientDictionary.Add(c.ip, c.password);
                 }
 
@@ -286,6 +287,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius.ConfigurationUpdater
                     EventLogEntryType.Error,
                     0);
                 Log.Exception(e);
+                ipAddresClientDictionary = null;
             }
 
             return ipAddresClientDictionary;
@@ -420,9 +422,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius.ConfigurationUpdater
         /// </returns>
         private static bool VerifyLastUpdateDate()
         {
-            // Minutes is only the minutes part (0–59) of the difference. For example, 1 h 2 min
-            // gives 2.
-            return (DateTime.Now - Settings.GetLastUpdateTime()).Minutes > 5;
+            return (DateTime.Now - Settings.GetLastUpdateTime()).TotalMinutes > 5;
         }
     }
 }
