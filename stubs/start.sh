@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build -nologo -v q
-bin=$PWD/002_PridavexAuthAnvilOnDemandAARadiu/bin/Debug/net48
+bin=$PWD/Pridavex.AuthAnvilOnDemand.AARadius/bin/Debug/net48
 stub=$PWD/stubs/PasslyStub/bin/Debug/net48/PasslyStub.exe
 prefix=http://127.0.0.1:18480/
 mono "$stub" serve "$prefix" stubs/tenant.json &
