@@ -380,7 +380,7 @@ namespace Pridavex.AuthAnvil.AgentServices.Diagnostics
             var source = "";
             // Skips the source tag when the text already carries it, as Write and WriteLine do, to
             // avoid "[x] [x]" in the file.
-            if (!log.Contains(("[" + logSource + "]")))
+            if (!log.Contains("[" + logSource + "]"))
             {
                 source = "[" + logSource + "]";
             }

@@ -168,7 +168,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             {
                 // When no zero is found, the password fills every block.
                 if (passcodeLength != -1)
-                    return Encoding.ASCII.GetString(decryptedPasscode, 0, Array.IndexOf(decryptedPasscode, (byte)0));
+                    return Encoding.ASCII.GetString(decryptedPasscode, 0, passcodeLength);
                 else
                     return Encoding.ASCII.GetString(decryptedPasscode, 0, decryptedPasscode.Length);
             }
@@ -211,13 +211,13 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
 
             // A first byte of zero is read as a sign that the shared secret does not match,
             // because the correct secret would give password characters there.
-            string index = Array.IndexOf(decryptedPasscode, (byte)'\0').ToString();
+            int index = Array.IndexOf(decryptedPasscode, (byte)'\0');
             string password = "";
 
-            if (index != "0")
+            if (index != 0)
             {
-                if (index != "-1")
-                    password = Encoding.ASCII.GetString(decryptedPasscode, 0, Array.IndexOf(decryptedPasscode, (byte)'\0'));
+                if (index != -1)
+                    password = Encoding.ASCII.GetString(decryptedPasscode, 0, index);
                 else
                     password = Encoding.ASCII.GetString(decryptedPasscode, 0, decryptedPasscode.Length);
             }

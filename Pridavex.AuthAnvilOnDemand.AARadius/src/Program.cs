@@ -45,7 +45,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             {
                 W(ex.Message);
                 Log.LogEvent(ex.Message, EventLogEntryType.Error, 0);
-                Environment.Exit(-1);
+                Environment.Exit(ExitCodes.InstallError);
             }
 
             string sPort = null;

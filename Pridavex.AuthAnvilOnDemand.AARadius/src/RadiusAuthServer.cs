@@ -84,7 +84,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             // before building the reply.
             if (buffer.Attributes.CountType(RadiusAttributeType.ProxyState) != 0)
             {
-                RadiusAttribute proxyAttribute = (buffer.Attributes.Find(RadiusAttributeType.ProxyState));
+                RadiusAttribute proxyAttribute = buffer.Attributes.Find(RadiusAttributeType.ProxyState);
                 proxyValueBytes = proxyAttribute.StringValue;
                 Log.LogEvent("Proxy-State Value as BYTES: " + HexEncoder.ToString(proxyValueBytes), EventLogEntryType.Information, 5);
             }
@@ -114,7 +114,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             }
 
             //Does the username fit the criteria? (fits within AAM Username specs)
-            RadiusAttribute raUsername = (buffer.Attributes.Find(RadiusAttributeType.UserName));
+            RadiusAttribute raUsername = buffer.Attributes.Find(RadiusAttributeType.UserName);
             int userNameLength = raUsername.TextValue.Length;
             // Bounds match the 1 to 256 range the later username regex enforces on the parsed
             // name.
@@ -214,7 +214,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             // issued, which the authenticator treats as a fresh login.
             var state = TryFindState(buffer);
 
-            RadiusAttribute raPassword = (buffer.Attributes.Find(RadiusAttributeType.UserPassword));
+            RadiusAttribute raPassword = buffer.Attributes.Find(RadiusAttributeType.UserPassword);
 
             // The request authenticator and shared secret are passed along because the PAP
             // password is hidden with them.
@@ -330,7 +330,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             }
             if (arrUser.Length > iElementVal - 1)
             {
-                parsedUserName = arrUser[iElementVal - 1].ToString();
+                parsedUserName = arrUser[iElementVal - 1];
             }
             else
             {

@@ -125,7 +125,6 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
         public RadiusPacketBuffer.ParseError Parse()
         {
             int remainingLength;
-            int typeIndex;
             byte typeLength;
             
             // RADIUS packets must be from 20 to 4096 bytes, and the 20-byte header must be there
@@ -142,10 +141,9 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                 return RadiusPacketBuffer.ParseError.InvalidLengthField;
 
             short lengthIndex = this.Length;
-            typeIndex = lengthIndex - 20;
 
             // Cycle through the rest of the packet
-            remainingLength = typeIndex;
+            remainingLength = lengthIndex - 20;
             while (remainingLength > 0)
             {
                 if (remainingLength < 2)
@@ -172,7 +170,6 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
         public void SerializeAttributes()
         {
             short lengthIndex = 20;
-            short valueLength;
 
             foreach (RadiusAttribute attr in this.Attributes)
             {
@@ -182,11 +179,8 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                     lengthIndex += attr.Serialize(ref this.Data, lengthIndex);
             }
 
-            // Recalculate the packet length
-            valueLength = lengthIndex;
-
             // Write raw length directly to buffer
-            Buffer.BlockCopy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(valueLength)), 0, this.Data, 2, 2);
+            Buffer.BlockCopy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(lengthIndex)), 0, this.Data, 2, 2);
 
             // Recalculate the datalength
             this.DataLength = lengthIndex;

@@ -20,7 +20,6 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
        {
            string sharedSecret;
            string entropy;
-           string theValue;
            byte[] B64Entropy;
            byte[] b64SharedSecret;
            byte[] unprotectedValue;

@@ -153,7 +153,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                 {
                     // This builds SIO_UDP_CONNRESET by hand: 0x80000000 | 0x18000000 | 0x0C =
                     // 0x9800000C.
-                    int SIO_UDP_CONNRESET = unchecked((int)(uint)(((uint)0x80000000) | ((uint)0x18000000) | ((uint)0x0000000c)));
+                    int SIO_UDP_CONNRESET = unchecked((int)(0x80000000 | 0x18000000 | 0x0000000c));
                     // 12 defined in IOControlCode (see http://msdn.microsoft.com/en-us/library/system.net.sockets.iocontrolcode.aspx)
                     // however this does not work at this point in .NET 2.0 or .NET mono for unix
                     // see http://lists.ximian.com/pipermail/mono-docs-list/2006-November/003432.html

@@ -305,8 +305,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                        };
 
             FormUrlEncodedContent req = new FormUrlEncodedContent( body.AsEnumerable() );
-            var targetResource = TargetResource;
-            HttpResponseMessage response = await http.PostAsync( targetResource, req );
+            HttpResponseMessage response = await http.PostAsync( TargetResource, req );
             if ( response.StatusCode == HttpStatusCode.OK )
             {
                 Log.LogEvent( ( "Authenticated " + username ), EventLogEntryType.Information, 1 );
@@ -318,7 +317,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                 // logged rejection.
                 try
                 {
-                    authN = await HandleVerificationAsync( username, pi, clientId, response, http, targetResource );
+                    authN = await HandleVerificationAsync( username, pi, clientId, response, http, TargetResource );
                 }
                 catch( Exception e )
                 {

@@ -110,7 +110,6 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius.ConfigurationUpdater
         /// </param>
         private static async Task GetConfigChanges(bool wasScheduled)
         {
-            var configData = string.Empty;
             var homeRealm = string.Empty;
             // Get the HomeRealm from server.conf because it can be set by a new application server registration.
             homeRealm = Settings.GetTenantHomeRealm();
