@@ -320,9 +320,9 @@ namespace Pridavex.AuthAnvil.AgentServices.Diagnostics
             this.WriteLine(string.Format(p, parms));
         }
 
-        private void LogToFile(string log , string type)
+        private void LogToFile(string logLine, string type)
         {
-            LogToFile(log, type, logSource);
+            LogToFile(logLine, type, logSource);
         }
 
         private static void LogToFile(string logLine , string type, string logSource)
@@ -368,19 +368,19 @@ namespace Pridavex.AuthAnvil.AgentServices.Diagnostics
             }
         }
 
-        private static void LogToFileUnsafe(string log, string type, string logSource)
+        private static void LogToFileUnsafe(string text, string type, string logSource)
         {
             if (!Enabled)
             {
                 return;
             }
 
-            var datePrefex = DateTime.UtcNow.ToString(CultureInfo.InvariantCulture);
+            var datePrefix = DateTime.UtcNow.ToString(CultureInfo.InvariantCulture);
 
             var source = "";
             // Skips the source tag when the text already carries it, as Write and WriteLine do, to
             // avoid "[x] [x]" in the file.
-            if (!log.Contains("[" + logSource + "]"))
+            if (!text.Contains("[" + logSource + "]"))
             {
                 source = "[" + logSource + "]";
             }
@@ -399,7 +399,7 @@ namespace Pridavex.AuthAnvil.AgentServices.Diagnostics
             }
 
             // Line layout: [UTC time] [type] [process id] [source] text.
-            var logLine = string.Format("[{0}] [{1}] [{2}] {3}{4}" + Environment.NewLine, datePrefex, type, ProcessId, source, log);
+            var logLine = string.Format("[{0}] [{1}] [{2}] {3}{4}" + Environment.NewLine, datePrefix, type, ProcessId, source, text);
             File.AppendAllText(Logger.LogPath, logLine);
         }
 

@@ -91,7 +91,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             if (encryptedPass == null || encryptedPass.Length < 16) throw new ArgumentException();
 
             List<byte> plainTextInput = new List<byte>();
-            byte[] plainText = new byte[16];
+            byte[] cipherBlock = new byte[16];
             MD5 md5 = MD5.Create();
 
             // The loop reads 16 bytes per step, so a length that is not a multiple of 16 makes the
@@ -100,13 +100,13 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             {
                 plainTextInput.Clear();
                 plainTextInput.AddRange(sharedSecret);
-                plainTextInput.AddRange((i == 0 ? authenticator : plainText));
+                plainTextInput.AddRange(i == 0 ? authenticator : cipherBlock);
 
                 byte[] hash = md5.ComputeHash(plainTextInput.ToArray());
 
                 // The cipher block is saved before the in-place XOR overwrites it, because the
                 // next block's hash must be built from the ciphertext, not the plaintext.
-                Array.Copy(encryptedPass, i, plainText, 0, 16);
+                Array.Copy(encryptedPass, i, cipherBlock, 0, 16);
                 // The decrypted bytes are written back into the caller's array, so the passcode
                 // array no longer holds ciphertext after this call.
                 for (int n = 0; n < 16; n++)

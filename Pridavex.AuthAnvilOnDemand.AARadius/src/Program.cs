@@ -75,24 +75,24 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
 
             try
             {
-                string IPAddress = System.Configuration.ConfigurationManager.AppSettings["BindIP"];
-                if (!string.IsNullOrEmpty(IPAddress))
+                string bindIP = System.Configuration.ConfigurationManager.AppSettings["BindIP"];
+                if (!string.IsNullOrEmpty(bindIP))
                 {
 
-                    bindAddress = System.Net.IPAddress.Parse(IPAddress);
-                    EventLog.WriteEntry("Pridavex Radius Server", $"Binding RADIUS server to the configured IP of '{IPAddress}'.", EventLogEntryType.Information);
+                    bindAddress = IPAddress.Parse(bindIP);
+                    EventLog.WriteEntry("Pridavex Radius Server", $"Binding RADIUS server to the configured IP of '{bindIP}'.", EventLogEntryType.Information);
                 }
                 else
                 {
                     // With no BindIP setting, or one that fails to parse, the server listens on
                     // every interface.
-                    bindAddress = System.Net.IPAddress.Any;
+                    bindAddress = IPAddress.Any;
                 }
             }
             catch (Exception ex)
             {
                 EventLog.WriteEntry("Pridavex Radius Server", $"Exception while trying to parse binding IP. Error: {ex.Message}", EventLogEntryType.Error);
-                bindAddress = System.Net.IPAddress.Any;
+                bindAddress = IPAddress.Any;
             }
 
             service = new RadiusAuthServer(bindAddress, port);

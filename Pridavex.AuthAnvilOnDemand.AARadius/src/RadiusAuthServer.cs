@@ -140,11 +140,11 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             var cache = new CacheHelper();
             // Key combines client address and raw User-Name, so the same user via two devices is
             // tracked separately.
-            var cachKey = clientIpAddress + "." + raUsername.TextValue;
+            var cacheKey = clientIpAddress + "." + raUsername.TextValue;
             var cacheUser = raUsername.TextValue;
             // A hit is dropped without any reply, so retransmissions of a request already being
             // handled are not processed twice.
-            if (cache.UserRecordIsCached(cachKey))
+            if (cache.UserRecordIsCached(cacheKey))
             {
                 //exit. 
                 Log.LogEvent("User found in cache. Silently discarding request for " + cacheUser, EventLogEntryType.Information, 9);
@@ -154,7 +154,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
             Log.LogEvent("User added to cache: " + cacheUser, EventLogEntryType.Information, 9);
             // The entry is added before parsing, so even requests rejected below still suppress
             // repeats while cached.
-            cache.AddToUserCache(cachKey, cacheUser);
+            cache.AddToUserCache(cacheKey, cacheUser);
 
             //-------------------------------------
             // Extract username logic - parse and advanced parsing capability (1.4.2)

@@ -45,7 +45,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
 
             passwordInfo pi = new passwordInfo
             {
-                OrignalPwd = credential
+                OriginalPwd = credential
             };
 
             // passwordInfo.ToString reports only lengths, so this log holds neither the password
@@ -291,7 +291,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
 
             HttpClient http = CreateClient( requestingIP );
 
-            passwordInfo pi = new passwordInfo() { OrignalPwd = password };
+            passwordInfo pi = new passwordInfo() { OriginalPwd = password };
 
             if ( Log.IsDebug )
                 Log.LogEvent( ( "Processing auth request: " + pi.ToString() ), EventLogEntryType.Information, 9 );
@@ -469,17 +469,17 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                 }
 
                 // The same endpoint handles both the otp and the push grant, and only 200 accepts.
-                HttpResponseMessage otp = await http.PostAsync( targetResource, new FormUrlEncodedContent( vfyBody.AsEnumerable() ) );
-                if ( otp.StatusCode == HttpStatusCode.OK )
+                HttpResponseMessage verifyResponse = await http.PostAsync( targetResource, new FormUrlEncodedContent( vfyBody.AsEnumerable() ) );
+                if ( verifyResponse.StatusCode == HttpStatusCode.OK )
                 {
                     Log.LogEvent( ( "Authenticated " + username ), EventLogEntryType.Information, 1 );
                     authN = true;
                 }
                 else
                 {
-                    Log.LogEvent( ( "Failed authentication for user " + username + ". Status Code: " + otp.StatusCode.ToString() ), EventLogEntryType.Warning, 1 );
-                    string something = await otp.Content.ReadAsStringAsync();
-                    Log.LogEvent( ( "Verbose error from failed authentication: " + something ), EventLogEntryType.Information, 9 );
+                    Log.LogEvent( ( "Failed authentication for user " + username + ". Status Code: " + verifyResponse.StatusCode.ToString() ), EventLogEntryType.Warning, 1 );
+                    string content = await verifyResponse.Content.ReadAsStringAsync();
+                    Log.LogEvent( ( "Verbose error from failed authentication: " + content ), EventLogEntryType.Information, 9 );
                     authN = false;
                 }
             }

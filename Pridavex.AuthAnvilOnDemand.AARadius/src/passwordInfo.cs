@@ -3,18 +3,18 @@ using System;
 namespace Pridavex.AuthAnvilOnDemand.AARadius
 {
     /// <summary>
-    /// Splits a credential of the form "password,code". Only setting OrignalPwd recomputes the
+    /// Splits a credential of the form "password,code". Only setting OriginalPwd recomputes the
     /// parts and flags; the other setters just store values.
     /// </summary>
     internal class passwordInfo
     {
 
-        private string op  = string.Empty;
-        private string up  = string.Empty;
-        private string uotp= string.Empty;
+        private string originalPwd = string.Empty;
+        private string userPass = string.Empty;
+        private string userOTP = string.Empty;
 
-        private bool   potpc = false;
-        private bool   po = false;
+        private bool isPassOTPCombo = false;
+        private bool isPassOnly = false;
 
 
         /// <summary>
@@ -22,28 +22,28 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
         /// </summary>
         public override string ToString()
         {
-            int oplen = OrignalPwd?.Length ?? 0;
+            int oplen = OriginalPwd?.Length ?? 0;
             int uplen = UserPass?.Length ?? 0;
             int otplen = UserOTP?.Length ?? 0;
 
             return $"Original: {oplen}; UserPass: {uplen}; UserOTP: {otplen}; IsPassOTPCombo: {IsPassOTPCombo}; IsPassOnly: {IsPassOnly}";
         }
 
-        public string OrignalPwd
+        public string OriginalPwd
         {
-            get { return op; }
+            get { return originalPwd; }
             set
             {
-                op = value;
+                originalPwd = value;
                 try
                 {
                     // Splits at the last comma so commas inside the password survive. For example,
                     // "a,b,12345678" gives "a,b" and "12345678".
-                    if ( op.Contains( "," ) )
+                    if ( originalPwd.Contains( "," ) )
                     {
-                        int indexOfDelim = op.LastIndexOf( ',' );
-                        UserPass = op.Substring( 0, indexOfDelim );
-                        UserOTP = op.Substring( ( indexOfDelim + 1 ), ( op.Length - ( indexOfDelim + 1 ) ) );
+                        int indexOfDelim = originalPwd.LastIndexOf( ',' );
+                        UserPass = originalPwd.Substring( 0, indexOfDelim );
+                        UserOTP = originalPwd.Substring( ( indexOfDelim + 1 ), ( originalPwd.Length - ( indexOfDelim + 1 ) ) );
 
                         // A suffix that is empty or a prefix of "otp" ("o", "ot", "otp") asks for
                         // a prompt. The suffix is dropped from the password, and IsPassOnly and
@@ -62,7 +62,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                             if ( !decimal.TryParse( UserOTP, out result ) )
                             {
                                 //Failed at parse, comma is in the pw.
-                                UserPass = op;
+                                UserPass = originalPwd;
                                 IsPassOTPCombo = false;
                                 IsPassOnly = true;
                             }
@@ -75,7 +75,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                         else
                         {
                             //Not 8 digits, so probably comma is in the pw.
-                            UserPass = op;
+                            UserPass = originalPwd;
                             IsPassOnly = true;
                             IsPassOTPCombo = false;
                         }
@@ -84,7 +84,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                     }
                     else
                     {
-                        UserPass = op;
+                        UserPass = originalPwd;
                         IsPassOnly = true;
                         IsPassOTPCombo = false;
                     }
@@ -93,7 +93,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                 {
                     // On any exception, such as a null value, the whole input becomes the
                     // password.
-                    UserPass = op;
+                    UserPass = originalPwd;
                     IsPassOnly = true;
                     IsPassOTPCombo = false;
                 }
@@ -102,26 +102,26 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
 
         public string UserPass
         {
-            get { return up; }
-            set { up = value; }
+            get { return userPass; }
+            set { userPass = value; }
         }
 
         public string UserOTP
         {
-            get { return uotp; }
-            set { uotp = value; }
+            get { return userOTP; }
+            set { userOTP = value; }
         }
 
         public bool IsPassOTPCombo
         {
-            get { return potpc; }
-            set { potpc = value; }
+            get { return isPassOTPCombo; }
+            set { isPassOTPCombo = value; }
         }
 
         public bool IsPassOnly
         {
-            get { return po; }
-            set { po = value; }
+            get { return isPassOnly; }
+            set { isPassOnly = value; }
         }
     }
 }

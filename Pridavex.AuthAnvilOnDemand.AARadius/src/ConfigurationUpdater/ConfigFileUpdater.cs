@@ -260,7 +260,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius.ConfigurationUpdater
         private static Dictionary<string, string> GetDictionaryFromStringClientList(List<Client> clientList)
         {
 
-            Dictionary<string, string> ipAddresClientDictionary = new Dictionary<string, string>();
+            Dictionary<string, string> ipAddressClientDictionary = new Dictionary<string, string>();
             try
             {
                 // returned a empty list? that isn't good...
@@ -274,7 +274,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius.ConfigurationUpdater
                 {
                     // Add throws on a duplicate ip. The catch then returns null, so the entries
                     // added so far are not stored as the whole list.
-                    ipAddresClientDictionary.Add(c.ip, c.password);
+                    ipAddressClientDictionary.Add(c.ip, c.password);
                 }
 
             }
@@ -286,10 +286,10 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius.ConfigurationUpdater
                     EventLogEntryType.Error,
                     0);
                 Log.Exception(e);
-                ipAddresClientDictionary = null;
+                ipAddressClientDictionary = null;
             }
 
-            return ipAddresClientDictionary;
+            return ipAddressClientDictionary;
         }
         /// <summary>
         /// Decrypts the server shared secret using the entropy stored in the registry.
