@@ -756,7 +756,7 @@ namespace Pridavex.AuthAnvilOnDemand.AARadius
                    config.GetSection(ConnectionStringsSection);
 
                // Encrypt the section.
-               if (!(connectionStringSection.SectionInformation.IsProtected))
+               if (!connectionStringSection.SectionInformation.IsProtected)
                {
                    connectionStringSection.SectionInformation.ProtectSection("DataProtectionConfigurationProvider");
                }
